@@ -1,0 +1,27 @@
+using System;
+
+namespace KeyStone.EventHub.Utility
+{
+    internal static class Guard
+    {
+        internal static void ThrowArgumentNullExceptionIfNullOrEmpty(this string target, string name, string member = "")
+        {
+            if (string.IsNullOrEmpty(target))
+            {
+                // The parameter name is embedded in the exception message rather than passed as
+                // ParamName. This constructor overload takes only the parameter name, so the whole
+                // text becomes ParamName.
+                throw new ArgumentNullException(string.Format("'{0}' called with null or emtpy '{1}' argument", member, name));
+            }
+        }
+
+        internal static void ThrowArgumentNullExceptionIfNull<T>(this T target, string name, string member = "")
+        {
+            // For value types this comparison is always false, so the guard never throws for them.
+            if (target == null)
+            {
+                throw new ArgumentNullException(string.Format("'{0}' called with null '{1}' argument", member, name));
+            }
+        }
+    }
+}
