@@ -351,6 +351,10 @@ namespace KeyStone.Ioc
         /// <param name="registration">The registration.</param>
         /// <returns>An array of constructor arguments to pass during activation (for normal object creation).</returns>
         private object[] ResolveConstructorArguments(Registration registration) {
+            // Arguments given at registration are passed as they are; an omitted params array is empty.
+            if (registration.ConstructorArguments != null && registration.ConstructorArguments.Length > 0)
+                return registration.ConstructorArguments;
+
             var constructorArgs = new object[0];
 
             var constructors = ConstructorsForType(registration.Implementation);
