@@ -21,6 +21,11 @@ namespace Tests
         public int Number { get; set; }
     }
 
+    public class Box<T> : Payload
+    {
+        public T Value { get; set; }
+    }
+
     // Every test first removes what earlier tests left in the static hub.
     public class EventHubTests
     {
@@ -56,6 +61,12 @@ namespace Tests
 
             Assert.Equal(new[] { "a:1", "b:1", "a:2", "b:2" }, received);
             Assert.All(threads, id => Assert.Equal(Thread.CurrentThread.ManagedThreadId, id));
+
+            // Payload types that share a simple name are separate events.
+            EventHub.Subscribe<Box<int>>(b => received.Add("int:" + b.Value), false);
+            EventHub.Subscribe<Box<string>>(b => received.Add("string:" + b.Value), false);
+            EventHub.Publish(new Box<string> { Value = "s" }, runOnUiThread: false);
+            Assert.Equal("string:s", received[4]);
         }
 
         [Fact]
@@ -64,12 +75,13 @@ namespace Tests
             var first = new List<string>();
             var second = new List<string>();
 
+            EventHub.Publish(new Note { Text = "replaced" }, runOnUiThread: false, isDisposable: false);
             EventHub.Publish(new Note { Text = "kept" }, runOnUiThread: false, isDisposable: false);
             EventHub.Subscribe<Note>(n => first.Add(n.Text), false);
             EventHub.Publish(new Note { Text = "once" }, runOnUiThread: false);
             EventHub.Subscribe<Note>(n => second.Add(n.Text), false);
 
-            Assert.Equal(new[] { "kept", "kept", "once", "kept" }, first);
+            Assert.Equal(new[] { "kept", "kept", "once" }, first);
             Assert.Equal(new[] { "kept" }, second);
         }
 
@@ -105,6 +117,21 @@ namespace Tests
             EventHub.Subscribe<Order>(o => received.Add(o), false);
 
             Assert.Empty(received);
+
+            // A subscriber that unsubscribes all still holds the hub's lock until it returns.
+            var inside = new ManualResetEvent(false);
+            var release = new ManualResetEvent(false);
+            EventHub.Subscribe<Order>(o => { EventHub.UnsubscribeAll(); inside.Set(); release.WaitOne(); }, false);
+            var holder = new Thread(() => EventHub.Publish(new Order(), runOnUiThread: false));
+            holder.Start();
+            inside.WaitOne();
+            var other = new Thread(() => EventHub.Publish(new Note(), runOnUiThread: false));
+            other.Start();
+            var otherDone = other.Join(300);
+            release.Set();
+            holder.Join();
+            other.Join();
+            Assert.False(otherDone);
         }
 
         [Fact]
@@ -170,8 +197,8 @@ namespace Tests
                 EventHub.TraceEnabled = true;
                 EventHub.Subscribe<Note>(n => { }, false);
                 listener.Flush();
-                Assert.Contains("Subscriber added for event:'note'", writer.ToString());
-                Assert.Contains("Publish for event:'note'", writer.ToString());
+                Assert.Contains("Subscriber added for event:'Tests.Note'", writer.ToString());
+                Assert.Contains("Publish for event:'Tests.Note'", writer.ToString());
             }
             finally
             {

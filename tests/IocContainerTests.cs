@@ -20,6 +20,8 @@ namespace Tests
     {
         public Shop(IGreeting greeting) { Greeting = greeting; }
 
+        public Shop(IGreeting greeting, Greeting other) : this(greeting) { }
+
         public IGreeting Greeting { get; private set; }
 
         [Dependency]
@@ -37,8 +39,12 @@ namespace Tests
 
     public interface IScanned { }
 
+    // Mono lists IComparable before IScanned among this class's interfaces.
     [RegisteredDependency(Lifetime.Singleton)]
-    public class ScannedService : IScanned { }
+    public class ScannedService : IScanned, IComparable
+    {
+        public int CompareTo(object other) { return 0; }
+    }
 
     public class ServiceAttribute : RegisteredDependencyAttribute { }
 
@@ -52,7 +58,7 @@ namespace Tests
         public void Dispose() { Disposed = true; }
     }
 
-    // The container's registrations are static: each test starts with a new container.
+    // Each test starts with a new container.
     public class IocContainerTests
     {
         private readonly IIocContainer container = new IocContainer();
@@ -81,11 +87,13 @@ namespace Tests
         [Fact]
         public void PerInstanceBuildsAnewAndSingletonIsShared()
         {
-            container.Register<Greeting>(Lifetime.PerInstance);
-            container.Register<Resource>(Lifetime.Singleton);
+            container.Register<Resource>(Lifetime.PerInstance);
+            container.Register<Greeting>(Lifetime.Singleton);
 
-            Assert.NotSame(container.Resolve<Greeting>(), container.Resolve<Greeting>());
-            Assert.Same(container.Resolve<Resource>(), container.Resolve<Resource>());
+            var first = container.Resolve<Resource>();
+            Assert.NotSame(first, container.Resolve<Resource>());
+            Assert.False(first.Disposed);
+            Assert.Same(container.Resolve<Greeting>(), container.Resolve<Greeting>());
         }
 
         [Fact]
@@ -138,6 +146,12 @@ namespace Tests
             container.RegisterUnResolvedTypes = true;
             Assert.IsType<Greeting>(container.Resolve<Greeting>());
             Assert.Throws<TypeResolutionException>(() => container.Resolve<IScanned>());
+
+            // Resource's interface is registered to another implementation.
+            container.Register<IDisposable, System.ComponentModel.Container>(Lifetime.Singleton);
+            var other = container.Resolve<IDisposable>();
+            Assert.IsType<Resource>(container.Resolve<Resource>());
+            Assert.Same(other, container.Resolve<IDisposable>());
         }
 
         [Fact]
@@ -145,6 +159,11 @@ namespace Tests
         {
             var resource = new Resource();
             container.RegisterInstance(resource);
+
+            // Another container keeps registrations of its own.
+            new IocContainer().Dispose();
+            Assert.Same(resource, container.Resolve<Resource>());
+            Assert.False(resource.Disposed);
 
             container.Dispose();
 

@@ -30,12 +30,13 @@ namespace KeyStone.EventHub
         /// </summary>
         public List<PublishedData> LastPublishedData { get; set; }
 
-        public void Execute(bool runOnUiThread = true)
+        public void Execute(bool runOnUiThread = true, Action<TPayload> onlySubscriber = null)
         {
             // Iterates over snapshots of the subscriber and payload lists, so a callback that
             // subscribes or publishes again does not change the collections being enumerated. Each
-            // subscriber receives every held payload, in the order the payloads were stored.
-            this.Subscribers.ToList().ForEach((subscriber) =>
+            // subscriber, or only the given one, receives every held payload, in the order the
+            // payloads were stored.
+            (onlySubscriber != null ? new List<Action<TPayload>> { onlySubscriber } : this.Subscribers.ToList()).ForEach((subscriber) =>
                 {
                     var dataPayload = LastPublishedData.ToList();
                     dataPayload.ForEach(
@@ -78,18 +79,22 @@ namespace KeyStone.EventHub
         private static ObservableConcurrentDictionary<string, object> eventDictionary = new ObservableConcurrentDictionary<string, object>();
 
         /// <summary>
+        /// Guards the dictionary; unlike the dictionary field, it is never replaced
+        /// </summary>
+        private static readonly object syncRoot = new object();
+
+        /// <summary>
         /// Enables or disable the trace log
         /// </summary>
         public static bool TraceEnabled { get; set; }
 
         public static void Unsubscribe<TPayload>() where TPayload : Payload
         {
-            // The key is the simple type name in lower case. Two payload types with the same name
-            // in different namespaces therefore share one entry. A lookup that finds the other
-            // type's event gets null from the cast and silently does nothing.
-            var identifier = typeof(TPayload).Name.ToLower();
+            // The key is the full type name, so payload types that share a simple name, such as
+            // two instantiations of one generic type, have separate entries.
+            var identifier = typeof(TPayload).FullName;
 
-            lock (eventDictionary)
+            lock (syncRoot)
             {
                 if (eventDictionary.ContainsKey(identifier))
                 {
@@ -104,12 +109,9 @@ namespace KeyStone.EventHub
         public static void UnsubscribeAll()
         {
             Log("Unsubscribe all publishers and subscribers");
-            lock (eventDictionary)
+            lock (syncRoot)
             {
                 eventDictionary.Clear();
-                // The field is replaced while the lock is held on the old instance. Threads that
-                // arrive later lock the new instance, so they are not excluded by the lock taken
-                // here.
                 eventDictionary = new ObservableConcurrentDictionary<string, object>();
             }
         }
@@ -120,13 +122,13 @@ namespace KeyStone.EventHub
         public static void Publish<TPayloadData>(TPayloadData payload, bool runOnUiThread = true, bool isDisposable = true)
             where TPayloadData : Payload
         {
-            lock (eventDictionary)
+            lock (syncRoot)
             {
-                var eventName = typeof(TPayloadData).Name.ToLower();
+                var eventName = typeof(TPayloadData).FullName;
 
                 if (eventDictionary.ContainsKey(eventName))
                 {
-                    // The lock on the dictionary covers both the store and the delivery. Non-UI
+                    // The hub's lock covers both the store and the delivery. Non-UI
                     // callbacks therefore run while the lock is held.
                     GetEventAndPublish(payload, runOnUiThread, eventName, isDisposable);
                 }
@@ -144,10 +146,10 @@ namespace KeyStone.EventHub
             where TPayloadData : Payload
         {
             callback.ThrowArgumentNullExceptionIfNull("callback", "");
-            lock (eventDictionary)
+            lock (syncRoot)
             {
                 //data for the event are based on the type parameter
-                var eventName = typeof(TPayloadData).Name.ToLower();
+                var eventName = typeof(TPayloadData).FullName;
 
                 EventBase<TPayloadData> eventBase;
 
@@ -160,13 +162,14 @@ namespace KeyStone.EventHub
                     eventBase = CreateEventAndAddSubscriber(callback, eventName);
                 }
 
-                // Subscribing to an event that already holds payloads replays those payloads to
-                // every subscriber, including earlier subscribers that have already received them.
+                // Subscribing to an event that already holds payloads hands those payloads to the
+                // new subscriber alone; earlier subscribers have already received them.
                 if (eventBase != null && eventBase.LastPublishedData.Any())
                 {
-                    PerformPublish(eventBase, eventBase.LastPublishedData, runOnUiThread);
-                    // Only disposable payloads are dropped after delivery. Non-disposable payloads
-                    // stay in the list and are replayed on every later publish and subscribe.
+                    PerformPublish(eventBase, eventBase.LastPublishedData, runOnUiThread, callback);
+                    // Only disposable payloads are dropped after delivery. A non-disposable payload
+                    // stays in the list and is replayed on every later publish and subscribe, until
+                    // a newer non-disposable payload replaces it.
                     eventBase.LastPublishedData.RemoveAll(p => p.Fulfilled && p.Disposable);
                 }
             }
@@ -195,7 +198,7 @@ namespace KeyStone.EventHub
             }
 
             // This lock is re-entrant, because the caller already holds the same monitor.
-            lock (eventDictionary)
+            lock (syncRoot)
             {
                 eventDictionary.Add(eventName, newPublisher);
             }
@@ -208,10 +211,17 @@ namespace KeyStone.EventHub
             var eventBase = eventDictionary[eventName] as EventBase<TPayloadData>;
 
             // A null result here means the key belongs to a different payload type with the same
-            // name. In that case the payload is dropped without being stored.
+            // full name, from another assembly. In that case the payload is dropped without being
+            // stored.
             if (eventBase != null)
             {
                 Log("Publish:Event '{0}' found with id '{1}'", eventName, eventBase.UniqueEventId);
+
+                // a non-disposable payload replaces the non-disposable one held before it
+                if (!isDisposable)
+                {
+                    eventBase.LastPublishedData.RemoveAll(p => !p.Disposable);
+                }
 
                 // store the payload
                 eventBase.LastPublishedData.Add(new PublishedData { Data = payload, Disposable = isDisposable });
@@ -254,7 +264,7 @@ namespace KeyStone.EventHub
             return eventBase;
         }
 
-        private static void PerformPublish<TPayloadData>(EventBase<TPayloadData> publisher, List<PublishedData> payload, bool runOnUiThread = true) where TPayloadData : Payload
+        private static void PerformPublish<TPayloadData>(EventBase<TPayloadData> publisher, List<PublishedData> payload, bool runOnUiThread = true, Action<TPayloadData> onlySubscriber = null) where TPayloadData : Payload
         {
             publisher.ThrowArgumentNullExceptionIfNull("publisher");
 
@@ -267,7 +277,7 @@ namespace KeyStone.EventHub
             // rather than its contents.
             Log("Publish for event:'{0}' with event id: [{1}] with payload [{2}]", publisher.EventName, publisher.UniqueEventId, payload);
 
-            publisher.Execute(runOnUiThread);
+            publisher.Execute(runOnUiThread, onlySubscriber);
         }
 
         private static void Log(string message, params object[] args)

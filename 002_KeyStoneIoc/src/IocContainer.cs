@@ -17,7 +17,7 @@ namespace KeyStone.Ioc
         /// <summary>
         /// The internal Collection that holds all type mapping registrations.
         /// </summary>
-        private static ObservableConcurrentDictionary<string, Registration> internalContainer;
+        private ObservableConcurrentDictionary<string, Registration> internalContainer;
 
         /// <summary>
         /// Create a new IoC Container.
@@ -88,10 +88,9 @@ namespace KeyStone.Ioc
 
             if (interfaces != null && interfaces.Length > 0)
             {
-                // Only the first interface becomes the key. The type is not registered under its
-                // other interfaces or its own name.
-                Type interfaceForType = interfaces[0];
-                Register(interfaceForType, t, life);
+                // Each interface becomes a key. The type is not registered under its own name.
+                foreach (Type interfaceForType in interfaces)
+                    Register(interfaceForType, t, life);
             }
             else
             {
@@ -249,9 +248,9 @@ namespace KeyStone.Ioc
             if (typeForRegisteration != null && internalContainer.ContainsKey(typeForRegisteration.Name))
             {
                 registration = internalContainer[typeForRegisteration.Name];
-                // The interface name is already a key, so Register adds nothing, and the lookup
-                // below returns the existing interface registration.
-                typeName = RegisterUnknown(typeForRegisteration, type);
+                // The interface name is already a key and may belong to another implementation,
+                // so the type is registered under its own name.
+                typeName = RegisterUnknown(null, type);
                 if (string.IsNullOrEmpty(typeName))
                 {
                     throw new TypeResolutionException(
@@ -274,8 +273,7 @@ namespace KeyStone.Ioc
 
             // Resolve Instance
             registration = internalContainer[typeName];
-            // Interfaces cannot be activated. An interface that reached this point through a
-            // registered base interface is still rejected.
+            // Interfaces cannot be activated.
             if (!type.IsInterface) {
                 constructorData = ResolveTypeArgs(registration);
                 SetResolvedInstanceForLifeTime(ref registration, constructorData.ConstructorArgs, constructorData.Properties);
@@ -292,14 +290,10 @@ namespace KeyStone.Ioc
             registration = internalContainer[name];
             constructorData = ResolveTypeArgs(registration);
 
-            // A lifetime with the enum's zero value builds a new instance on every resolve,
-            // disposing the previous one first.
+            // A lifetime with the enum's zero value builds a new instance on every resolve. The
+            // previous one belongs to its caller and is not disposed.
             if (registration.LifeTime == default(Lifetime))
             {
-                var disposableObject = registration.Instance as IDisposable;
-                if (disposableObject != null)
-                    disposableObject.Dispose();
-
                 registration.Instance = null;
                 SetResolvedInstanceForLifeTime(ref registration, constructorData.ConstructorArgs, constructorData.Properties);
             }
@@ -359,10 +353,10 @@ namespace KeyStone.Ioc
 
             var constructors = ConstructorsForType(registration.Implementation);
 
-            // Parameters of every public constructor are appended in order. For example,
-            // constructors () and (ILogger log) yield one argument, the resolved ILogger, which
-            // Activator matches to the second constructor.
-            foreach(ConstructorInfo info in constructors) {
+            // Parameters of the public constructor with the most parameters are resolved. For
+            // example, constructors () and (ILogger log) yield one argument, the resolved ILogger,
+            // which Activator matches to the second constructor.
+            foreach(ConstructorInfo info in constructors.OrderByDescending(c => c.GetParameters().Length).Take(1)) {
                 ParameterInfo[] parameterInfos = info.GetParameters();
 
                 foreach (ParameterInfo parameterInfo in parameterInfos) {

@@ -8,10 +8,7 @@ namespace KeyStone.EventHub.Utility
         {
             if (string.IsNullOrEmpty(target))
             {
-                // The parameter name is embedded in the exception message rather than passed as
-                // ParamName. This constructor overload takes only the parameter name, so the whole
-                // text becomes ParamName.
-                throw new ArgumentNullException(string.Format("'{0}' called with null or emtpy '{1}' argument", member, name));
+                throw new ArgumentNullException(name, string.Format("'{0}' called with null or emtpy '{1}' argument", member, name));
             }
         }
 
@@ -20,7 +17,7 @@ namespace KeyStone.EventHub.Utility
             // For value types this comparison is always false, so the guard never throws for them.
             if (target == null)
             {
-                throw new ArgumentNullException(string.Format("'{0}' called with null '{1}' argument", member, name));
+                throw new ArgumentNullException(name, string.Format("'{0}' called with null '{1}' argument", member, name));
             }
         }
     }
