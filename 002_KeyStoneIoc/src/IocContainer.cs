@@ -51,8 +51,7 @@ namespace KeyStone.Ioc
             return (
                 from assembly in AppDomain.CurrentDomain.GetAssemblies()
                 from type in assembly.GetTypes() 
-                let attribute = Attribute.IsDefined(type, typeof(TAttributedType))
-                where attribute
+                where Attribute.IsDefined(type, typeof(TAttributedType))
                 select type  ).ToList();
         }
 
@@ -62,8 +61,7 @@ namespace KeyStone.Ioc
         /// <remarks>Each type is registered with the lifetime given by its attribute.</remarks>
         /// <typeparam name="TAttribute">The registeraction attribute.</typeparam>
         public void RegisterTypesOf<TAttribute>() where TAttribute : RegisteredDependencyAttribute {
-            List<Type> foundTypes = FindTypesOf<TAttribute>();
-            foundTypes.ForEach(t => {
+            FindTypesOf<TAttribute>().ForEach(t => {
                 Type[] interfaces = t.GetInterfaces();
                 if (interfaces.Length > 0) {
                     CreateRegistrationForUnknownType(t, interfaces);
@@ -199,12 +197,10 @@ namespace KeyStone.Ioc
         ///   An ObjectData containing the constructor arguments and any public properties for the type.
         /// </returns>
         private ObjectData ResolveTypeArgs(Registration registration) {
-            var data = new ObjectData {
+            return new ObjectData {
                 ConstructorArgs = ResolveConstructorArguments(registration),
                 Properties = ResolveProperties(registration)
             };
-
-            return data;
         }
 
         /// <summary>
@@ -290,16 +286,16 @@ namespace KeyStone.Ioc
             registration = internalContainer[name];
             constructorData = ResolveTypeArgs(registration);
 
-            // A lifetime with the enum's zero value builds a new instance on every resolve. The
-            // previous one belongs to its caller and is not disposed.
-            if (registration.LifeTime == default(Lifetime))
+            // PerInstance builds a new instance on every resolve. The previous one belongs to its
+            // caller and is not disposed.
+            if (registration.LifeTime == Lifetime.PerInstance)
             {
                 registration.Instance = null;
                 SetResolvedInstanceForLifeTime(ref registration, constructorData.ConstructorArgs, constructorData.Properties);
             }
             else
             {
-                // Any other lifetime builds the instance once and returns the cached one
+                // Singleton builds the instance once and returns the cached one
                 // afterwards. Dependencies above are still resolved on each call.
                 if (registration.Instance == null)
                 {
@@ -439,8 +435,7 @@ namespace KeyStone.Ioc
 
             foreach (PropertyInfo info in publicProperties) {
                 if (dependencies.ContainsKey(info.Name)) {
-                    object resolvedObj = dependencies[info.Name];
-                    info.SetValue(instance, resolvedObj, BindingFlags.SetProperty, null, null, System.Globalization.CultureInfo.CurrentCulture);
+                    info.SetValue(instance, dependencies[info.Name], BindingFlags.SetProperty, null, null, System.Globalization.CultureInfo.CurrentCulture);
                 }
             }
 
@@ -454,8 +449,7 @@ namespace KeyStone.Ioc
         /// <returns>An object that represents the resolved type.</returns>
         public object Resolve(Type type)
         {
-            var outputObject = InternalResolve(type);
-            return outputObject;
+            return InternalResolve(type);
         }
 
         /// <summary>
@@ -465,10 +459,9 @@ namespace KeyStone.Ioc
         /// <returns>A resolved type.</returns>
         public TType Resolve<TType>()
         {
-            var outputObject = InternalResolve(typeof(TType));
             // Throws InvalidCastException when the registration under this name holds a type not
             // assignable to TType.
-            return (TType)outputObject;
+            return (TType)InternalResolve(typeof(TType));
         }
 
         #region IDisposable
