@@ -38,8 +38,7 @@ namespace KeyStone.EventHub
             // payloads were stored.
             (onlySubscriber != null ? new List<Action<TPayload>> { onlySubscriber } : this.Subscribers.ToList()).ForEach((subscriber) =>
                 {
-                    var dataPayload = LastPublishedData.ToList();
-                    dataPayload.ForEach(
+                    LastPublishedData.ToList().ForEach(
                         (payload) =>
                         {
                             ExecuteDelegate(() =>
