@@ -236,35 +236,16 @@ namespace KeyStone.Ioc
 
         private void RegisterAndResolveUnknownType(Type type, out object outputObject, out Registration registration, out ObjectData constructorData)
         {
-            // Only the first interface returned by GetInterfaces is considered. The others are not
-            // looked up.
-            Type typeForRegisteration = InterfaceForUnknownType(type);
-            string typeName = string.Empty;
+            // Registers the concrete type under its own name, even when one of its interfaces is
+            // registered to another implementation. RegisterUnknown returns an empty string when
+            // the type is an interface, which leads to the throw below.
+            string typeName = RegisterUnknown(null, type);
 
-            if (typeForRegisteration != null && internalContainer.ContainsKey(typeForRegisteration.Name))
+            if (string.IsNullOrEmpty(typeName))
             {
-                registration = internalContainer[typeForRegisteration.Name];
-                // The interface name is already a key and may belong to another implementation,
-                // so the type is registered under its own name.
-                typeName = RegisterUnknown(null, type);
-                if (string.IsNullOrEmpty(typeName))
-                {
-                    throw new TypeResolutionException(
-                        string.Format("Unable to resolve type with interface '{0}'", type.Name),
-                        null);
-                }
-            }
-            else {
-                // Registers the concrete type under its own name. RegisterUnknown returns an empty
-                // string when the type is an interface, which leads to the throw below.
-                typeName = RegisterUnknown(null, type);
-
-                if (string.IsNullOrEmpty(typeName))
-                {
-                    throw new TypeResolutionException(
-                        string.Format("Unable to resolve type with interface '{0}'", type.Name),
-                        null);
-                }
+                throw new TypeResolutionException(
+                    string.Format("Unable to resolve type with interface '{0}'", type.Name),
+                    null);
             }
 
             // Resolve Instance
@@ -379,21 +360,6 @@ namespace KeyStone.Ioc
         /// <returns>An array of constructors used to construct the type.</returns>
         private ConstructorInfo[] ConstructorsForType(Type type) {
             return type.GetConstructors();
-        }
-
-        /// <summary>
-        /// Gets the interface of an unknown type.
-        /// </summary>
-        /// <param name="type">The type.</param>
-        /// <returns>The interface type.</returns>
-        private Type InterfaceForUnknownType(Type type) {
-            Type[] interfaces = type.GetInterfaces();
-
-            if(interfaces.Length > 0) {
-                return interfaces[0];
-            } else {
-                return null;
-            }
         }
 
         /// <summary>
